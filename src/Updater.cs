@@ -53,7 +53,7 @@ namespace Deathlink.Update
 
         public Plan Check(string[] seeds, CancellationToken token)
         {
-            Report("Загружаю описание обновления…", 0, 0);
+            Progress?.Invoke("Загружаю описание обновления…", 0, 0);
             byte[] data, signature;
             using (WebClient client = new WebClient())
             {
@@ -71,7 +71,7 @@ namespace Deathlink.Update
             {
                 Part part = plan.manifest.files[i];
                 token.ThrowIfCancellationRequested();
-                Report("Проверяю файлы: " + part.path, i, plan.manifest.files.Count);
+                Progress?.Invoke("Проверяю файлы: " + part.path, i, plan.manifest.files.Count);
                 if (Matches(Path.Combine(Root, part.path), part)) continue;
                 List<string> candidates = new List<string> { Kept(part) };
                 foreach (string seed in seeds)
@@ -89,13 +89,14 @@ namespace Deathlink.Update
             {
                 Part part = item.Key;
                 token.ThrowIfCancellationRequested();
-                Report("Загружаю: " + part.path, done, plan.download);
+                Progress?.Invoke("Загружаю: " + part.path, done, plan.download);
                 if (item.Value == null)
                 {
                     // Kept under its hash until it is installed, so a stopped update finds it on the
                     // next check.
                     Directory.CreateDirectory(Path.GetDirectoryName(Kept(part)));
-                    using (Stream input = WebRequest.Create(Address(part.path)).GetResponse().GetResponseStream())
+                    using (WebClient client = new WebClient())
+                    using (Stream input = client.OpenRead(Address(part.path)))
                     using (FileStream output = File.Create(Kept(part)))
                     {
                         byte[] buffer = new byte[81920];
@@ -105,7 +106,7 @@ namespace Deathlink.Update
                             token.ThrowIfCancellationRequested();
                             output.Write(buffer, 0, read);
                             done += read;
-                            Report("Загружаю: " + part.path, done, plan.download);
+                            Progress?.Invoke("Загружаю: " + part.path, done, plan.download);
                         }
                     }
                 }
@@ -167,11 +168,6 @@ namespace Deathlink.Update
             using (SHA256 sha = SHA256.Create())
             using (FileStream stream = File.OpenRead(path))
                 return string.Equals(BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", ""), part.sha256, StringComparison.OrdinalIgnoreCase);
-        }
-
-        private void Report(string text, long done, long total)
-        {
-            if (Progress != null) Progress(text, done, total);
         }
     }
 }
