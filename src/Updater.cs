@@ -89,7 +89,7 @@ namespace Deathlink.Update
             {
                 Part part = item.Key;
                 token.ThrowIfCancellationRequested();
-                Progress?.Invoke("Загружаю: " + part.path, done, plan.download);
+                Progress?.Invoke("Проверяю файлы: " + part.path, done, plan.download);
                 if (item.Value == null)
                 {
                     // Kept under its hash until it is installed, so a stopped update finds it on the
