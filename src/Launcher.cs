@@ -19,10 +19,10 @@ namespace Deathlink.Update
         private Button primary, offline, locate, retry;
         private bool busy;
 
-        public Launcher(Updater u, string s, bool autoUpdate, int waitPid)
+        public Launcher(Updater updater, string seedFolder, bool autoUpdate, int waitPid)
         {
-            updater = u;
-            seed = s;
+            this.updater = updater;
+            seed = seedFolder;
             Text = "DEATHLINK · Обновление игры";
             ClientSize = new Size(620, 390);
             MinimumSize = Size;
