@@ -192,9 +192,7 @@ namespace Deathlink.Update
             {
                 // The lock is held for the whole check and released in Release.
                 installLock = updater.Lock();
-                Launcher sender = this;
-                Plan result = await Task.Run(() => updater.Check(new string[] { seed }, cancellation.Token));
-                sender.plan = result;
+                plan = await Task.Run(() => updater.Check(new string[] { seed }, cancellation.Token));
                 Manifest current = updater.Current();
                 version.Text = "Доступна версия " + plan.manifest.version + (current == null ? ""
                     : " · установлена " + current.version);
@@ -237,7 +235,7 @@ namespace Deathlink.Update
             try
             {
                 installLock = updater.Lock();
-                Result result = await Task.Run(() => updater.Apply(plan, cancellation.Token));
+                await Task.Run(() => updater.Apply(plan, cancellation.Token));
                 status.Text = "Игра обновлена.";
                 playAfterUpdate = true;
             }
